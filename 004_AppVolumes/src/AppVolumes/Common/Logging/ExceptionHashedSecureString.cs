@@ -1,0 +1,78 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace AppVolumes.Common.Logging
+{
+    public class ExceptionHashedSecureString
+    {
+        private string strHashedValue;
+
+        public ExceptionHashedSecureString(string strException)
+        {
+            if (GlobalLogSettings.bEnablePIILogging) {
+                strHashedValue = strException;
+                return;
+            }
+
+            // Regular expression patterns for server addresses, host names and user profile paths
+            string strIPv4Pattern = @"\\\\(?:\\\\)?((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)){3})";
+            string strIPv6Pattern = @"\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
+            string strUserPathPattern = @"C:\\(?:\\)?Users\\(?:\\)?([^\\]+)";
+
+            if (Regex.IsMatch(strException, strIPv4Pattern))
+            {
+                // Use regex to match and extract the IPv4 address
+                Match match = Regex.Match(strException, strIPv4Pattern);
+                if (match.Success)
+                {
+                    string strIPv4 = match.Groups[1].Value;
+                    string strIPv4Hashed = new HashedSecureString(strIPv4).ToString();
+                    strHashedValue = strException.Replace(strIPv4, strIPv4Hashed);
+
+                    return;
+                }
+            }
+            else if (Regex.IsMatch(strException, strIPv6Pattern))
+            {
+                // Use regex to match and extract the host name
+                Match match = Regex.Match(strException, strIPv6Pattern);
+                if (match.Success)
+                {
+                    string strIPv6 = match.Groups[1].Value;
+                    string strIPv6Hashed = new HashedSecureString(strIPv6).ToString();
+                    strHashedValue = strException.Replace(strIPv6, strIPv6Hashed);
+
+                    return;
+                }
+            }
+            else if (Regex.IsMatch(strException, strUserPathPattern, RegexOptions.IgnoreCase))
+            {
+                Match match = Regex.Match(strException, strUserPathPattern, RegexOptions.IgnoreCase);
+
+                if (match.Success)
+                {
+                    string strFirstItemAfterUsers = match.Groups[1].Value;
+
+                    if (strFirstItemAfterUsers.Equals("public", StringComparison.OrdinalIgnoreCase))
+                    {
+                        strHashedValue = strException;
+                    }
+                    else
+                    {
+                        string strUsernameHashed = new HashedSecureString(strFirstItemAfterUsers).ToString();
+                        strHashedValue = strException.Replace(strFirstItemAfterUsers, strUsernameHashed);
+                    }
+                }
+            }
+            else
+            {
+                strHashedValue = strException;
+            }
+        }
+
+        public override string ToString()
+        {
+            return strHashedValue;
+        }
+    }
+}
