@@ -32,7 +32,7 @@ namespace svselect
 		public MainWindow()
 		{
 			InitializeComponent();
-			cAppData = ((App)Application.Current).oPackagesData;
+			cAppData = ((ISvselectApp)Application.Current).oPackagesData;
 			if (cAppData.packages.Count() > 0)
             {
                 string strTitle = (cAppData.packages[0].display_app_name.Length != 0) ? cAppData.packages[0].display_app_name : cAppData.packages[0].display_name;
@@ -42,7 +42,7 @@ namespace svselect
             }
 
 			var messageElement = (TextBlock)FindName("Message");
-			var strMessages = ((App)Application.Current).bLaunchApp == true ? astrLaunchMessages : astrNoLaunchMessages;
+			var strMessages = ((ISvselectApp)Application.Current).bLaunchApp == true ? astrLaunchMessages : astrNoLaunchMessages;
 			for (int iMessageIndex = 0; iMessageIndex < strMessages.Length; iMessageIndex++)
 			{
 				messageElement.Inlines.Add(strMessages[iMessageIndex]);
@@ -128,8 +128,8 @@ namespace svselect
             {
                 Boolean bCreatedNew;
 				// Escape some characters so that it can be used to create an event in Session 0
-				string strCleanedPath = ((App)Application.Current).strJsonFilePath.Replace('\\', '.').Replace('{', '.').Replace('}', '.');
-                string strEventName = @"Global\svselect." + ((App)Application.Current).sessionId + "." + strCleanedPath;
+				string strCleanedPath = ((ISvselectApp)Application.Current).strJsonFilePath.Replace('\\', '.').Replace('{', '.').Replace('}', '.');
+                string strEventName = @"Global\svselect." + ((ISvselectApp)Application.Current).sessionId + "." + strCleanedPath;
                 Log.WriteLog(@"Signalling svservice.exe using """ + strEventName + @"""");
 				EventWaitHandle eventLaunchApp = new EventWaitHandle(false, EventResetMode.ManualReset, strEventName, out bCreatedNew);
                 if (bCreatedNew)

@@ -117,7 +117,16 @@ namespace svselect
 		}
 	};
 
-	public partial class App : Application
+	// What MainWindow reads from the application that shows it: svselect's App, or UserDialogs' App.
+	public interface ISvselectApp
+	{
+		CAppOptInPackages oPackagesData { get; }
+		bool bLaunchApp { get; }
+		string sessionId { get; }
+		string strJsonFilePath { get; }
+	}
+
+	public partial class App : Application, ISvselectApp
 	{
 #pragma warning disable CA1707
         public const string strProgramDataPackage = @"C:\ProgramData\Renvivan\AppVolumes\PackageData";
