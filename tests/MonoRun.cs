@@ -24,6 +24,9 @@ namespace Tests
 
         public string Folder { get; }
 
+        // What SVAGENT names: the folder of the agent's libs/XxHash3.dll; null leaves it unset.
+        public string AgentFolder { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
+
         public Tuple<int, string> Start(string exe, params string[] args)
         {
             var info = new ProcessStartInfo("mono", "'" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "' " + string.Join(" ", args.Select(a => "'" + a + "'")))
@@ -35,7 +38,11 @@ namespace Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             info.EnvironmentVariables["NETSH_SSLCERT_FILE"] = Path.Combine(Folder, "sslcert");
             info.EnvironmentVariables["WINDOWSAPPS_STANDIN"] = Path.Combine(Folder, "WindowsApps");
-            info.EnvironmentVariables["SVAGENT"] = AppDomain.CurrentDomain.BaseDirectory;
+            info.EnvironmentVariables.Remove("SVAGENT");
+            if (AgentFolder != null)
+            {
+                info.EnvironmentVariables["SVAGENT"] = AgentFolder;
+            }
             info.EnvironmentVariables["PATH"] = AppDomain.CurrentDomain.BaseDirectory + ":" + Environment.GetEnvironmentVariable("PATH");
             using (var process = Process.Start(info))
             {

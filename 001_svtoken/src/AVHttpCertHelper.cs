@@ -280,6 +280,10 @@ public class AVHttpCertHelper
         {
             Log(string.Format("Failed to bind certificate {0} to port {1}.", thumbprint, Port), nameof(GenerateAndBindSelfSignedCert));
 
+            // Store the thumbprint so that the cleanup finds the certificate added above and removes it
+            ThumbprintRegValue = thumbprint;
+            UnbindAndRemoveSelfSignedCert(false);
+
             return false;
         }
 
@@ -344,20 +348,22 @@ public class AVHttpCertHelper
             RedirectStandardOutput = true
         };
 
-        Process process = Process.Start(processInfo);
-        process.WaitForExit();
-
-        Log("Output of " + strNetshCommand + " : " + process.StandardOutput.ReadToEnd().Trim() + "\n", nameof(UnBindCertificateFromPort));
-
-        if (process.ExitCode == 0)
+        using (Process process = Process.Start(processInfo))
         {
-            Log(string.Format("Successfully unbound certificate from port {0}.", Port), nameof(UnBindCertificateFromPort));
-            return true;
-        }
-        else
-        {
-            Log(string.Format("Failed to unbind certificate from port {0}. Exit code: {1}", Port, process.ExitCode), nameof(UnBindCertificateFromPort));
-            return false;
+            process.WaitForExit();
+
+            Log("Output of " + strNetshCommand + " : " + process.StandardOutput.ReadToEnd().Trim() + "\n", nameof(UnBindCertificateFromPort));
+
+            if (process.ExitCode == 0)
+            {
+                Log(string.Format("Successfully unbound certificate from port {0}.", Port), nameof(UnBindCertificateFromPort));
+                return true;
+            }
+            else
+            {
+                Log(string.Format("Failed to unbind certificate from port {0}. Exit code: {1}", Port, process.ExitCode), nameof(UnBindCertificateFromPort));
+                return false;
+            }
         }
     }
 
@@ -386,19 +392,21 @@ public class AVHttpCertHelper
                 RedirectStandardOutput = true
             };
 
-            Process process = Process.Start(processInfo);
-            process.WaitForExit();
-            Log("Output of " + netshCommand + " : " + process.StandardOutput.ReadToEnd().Trim() + "\n", nameof(BindCertificateToPort));
+            using (Process process = Process.Start(processInfo))
+            {
+                process.WaitForExit();
+                Log("Output of " + netshCommand + " : " + process.StandardOutput.ReadToEnd().Trim() + "\n", nameof(BindCertificateToPort));
 
-            if (process.ExitCode == 0)
-            {
-                Log(string.Format("Successfully bound certificate to port {0}.", Port), nameof(BindCertificateToPort));
-                return true;
-            }
-            else
-            {
-                Log(string.Format("Failed to bind certificate to port {0}. Exit code: {1}", Port, process.ExitCode), nameof(BindCertificateToPort));
-                return false;
+                if (process.ExitCode == 0)
+                {
+                    Log(string.Format("Successfully bound certificate to port {0}.", Port), nameof(BindCertificateToPort));
+                    return true;
+                }
+                else
+                {
+                    Log(string.Format("Failed to bind certificate to port {0}. Exit code: {1}", Port, process.ExitCode), nameof(BindCertificateToPort));
+                    return false;
+                }
             }
         }
         catch (Exception ex)

@@ -147,6 +147,7 @@ namespace svselect
 					Log.WriteLog($"Second parameter should have been true or false instead of: {e.Args[1]}");
 					Environment.ExitCode = ErrorCode.ERROR_INVALID_PARAMETER;
 					Current.Shutdown(ErrorCode.ERROR_INVALID_PARAMETER);
+					return;
 				}
 
 				this.bLaunchApp = bLaunchApp;
@@ -221,12 +222,14 @@ namespace svselect
 							iIconIndex = int.Parse(root.GetProperty("on_demand_data").GetProperty("non_msix").GetProperty("target_apps")[iTargetApp].GetProperty("app_icon").GetString());
 						}
 						string strData = icons[iIconIndex].GetProperty("data").GetString();
+						oJsonDoc.Dispose();
 
 						return (strName, strData);
 					}
 				}
 				Log.WriteLog("Error: Failed to find [" + strLaunchPath + "] in the json [" + strJsonFile + "]");
 			}
+			oJsonDoc.Dispose();
 			return ("", "");
 		}
 	}

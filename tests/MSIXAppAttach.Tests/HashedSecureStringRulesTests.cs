@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Hashing;
+using System.Text;
 using AppVolumes.Common.Logging;
 using Xunit;
 
@@ -31,9 +33,10 @@ namespace Tests
 
     public class HashedSecureStringRulesTests : IClassFixture<PIILoggingOff>
     {
-        static string Hash(string strText)
+        // The agent's XXH3 hash of a name, computed here without the agent's library.
+        internal static string Hash(string strText)
         {
-            return MSIXAppAttachTests.Hash(strText);
+            return XxHash3.HashToUInt64(Encoding.Unicode.GetBytes(strText.ToLowerInvariant())).ToString("X");
         }
 
         [Fact]
@@ -54,6 +57,8 @@ namespace Tests
             Assert.Equal(@"Access denied: \\" + Hash("fileserver") + @"\share\a.vhd", new ExceptionHashedSecureString(@"Access denied: \\fileserver\share\a.vhd").ToString());
             Assert.Equal(@"Access to the path 'C:\Users\" + Hash("bob") + @"\x' is denied.", new ExceptionHashedSecureString(@"Access to the path 'C:\Users\bob\x' is denied.").ToString());
             Assert.Equal(@"Access to the path 'C:\Users\Public\x' is denied.", new ExceptionHashedSecureString(@"Access to the path 'C:\Users\Public\x' is denied.").ToString());
+            Assert.Equal(@"Copy of '\\" + Hash("10.1.2.3") + @"\a.vhd' to '\\" + Hash("10.1.2.4") + @"\b.vhd' by C:\Users\" + Hash("bob") + @"\x failed.",
+                new ExceptionHashedSecureString(@"Copy of '\\10.1.2.3\a.vhd' to '\\10.1.2.4\b.vhd' by C:\Users\bob\x failed.").ToString());
         }
 
         [Fact]
@@ -63,6 +68,7 @@ namespace Tests
 
             Assert.Equal(@"{""path"" : ""\\\\" + Hash("fileserver") + @"\\share\\apps"", ""paths"": [""C:\\Users\\" + Hash("carol") + @"\\a"", ""C:\\Users\\Public\\b""], ""name"": ""C:\\Users\\dave""}",
                 new AvSpecHashedSecureString(strJson).ToString());
+            Assert.Equal(@"{""path"" : """", ""paths"": ["""", ""C:\\Users\\" + Hash("carol") + @"""]}", new AvSpecHashedSecureString(@"{""path"" : """", ""paths"": ["""", ""C:\\Users\\carol""]}").ToString());
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
-using System.IO.Hashing;
 using Xunit;
 
 namespace Tests
@@ -9,12 +7,6 @@ namespace Tests
     public class MSIXAppAttachTests
     {
         const string strLog = @"\Logs\MSIXAppAttach.log";
-
-        // The agent's XXH3 hash of a name, computed here without the agent's library.
-        internal static string Hash(string strText)
-        {
-            return XxHash3.HashToUInt64(Encoding.Unicode.GetBytes(strText.ToLowerInvariant())).ToString("X");
-        }
 
         static string PackageFolder(MonoRun run, string strFullName, bool bWithManifest = true)
         {
@@ -94,7 +86,7 @@ namespace Tests
                 Assert.Equal(160, run.Start("MSIXAppAttach.exe", "stage", "a", "b").Item1);
                 Assert.Equal("", run.ReadFile(strLog));
 
-                Assert.Equal(0, run.Start("MSIXAppAttach.exe", "foo", "x").Item1);
+                Assert.Equal(160, run.Start("MSIXAppAttach.exe", "foo", "x").Item1);
                 Assert.Contains("] unknown operation", run.ReadFile(strLog));
             }
         }
@@ -109,8 +101,13 @@ namespace Tests
                 run.Start("MSIXAppAttach.exe", "stage", @"\\fileserver\share\pkg");
 
                 var log = run.ReadFile(strLog);
-                Assert.Contains(@"Staging an MSIX package: [\\" + Hash("fileserver") + @"\share\pkg]", log);
+                Assert.Contains(@"Staging an MSIX package: [\\" + HashedSecureStringRulesTests.Hash("fileserver") + @"\share\pkg]", log);
                 Assert.DoesNotContain("fileserver", log);
+
+                // Without the agent's folder there is no hash library: the server name is left out.
+                run.AgentFolder = null;
+                Assert.Equal(0x03, run.Start("MSIXAppAttach.exe", "stage", @"\\fileserver\share\pkg").Item1);
+                Assert.Contains(@"Staging an MSIX package: [\\\share\pkg]", run.ReadFile(strLog));
             }
         }
     }

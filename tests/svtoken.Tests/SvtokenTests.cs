@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -96,6 +97,25 @@ namespace Tests
                 Assert.Equal(new[] { "certhash=" + strNewThumbprint }, Regex.Matches(run.ReadFile("sslcert"), "certhash=\\w+").Cast<Match>().Select(m => m.Value));
 
                 run.Start("svtoken.exe", "UnbindSelfSignedCertFromLocalHost");
+            }
+        }
+
+        [Fact]
+        public void BindThatFailsToBindThePortRemovesItsCertificate()
+        {
+            using (var run = new MonoRun())
+            {
+                // A binding on the port that netsh fails to delete (the file it rewrites is a folder), so the add fails.
+                File.WriteAllText(Path.Combine(run.Folder, "sslcert"), "ipport=127.0.0.1:54312 certhash=00 appid={0} certstorename=MY\n");
+                Directory.CreateDirectory(Path.Combine(run.Folder, "sslcert.tmp"));
+
+                Assert.Equal(1, run.Start("svtoken.exe", "BindSelfSignedCertToLocalHost").Item1);
+
+                var strThumbprint = Regex.Match(run.ReadFile(strLog), "Created new self-signed certificate with thumbprint: (\\w+)").Groups[1].Value;
+                Assert.NotEqual("", strThumbprint);
+                Assert.Null(StoredCertificate(StoreName.My, strThumbprint));
+                Assert.Null(StoredCertificate(StoreName.Root, strThumbprint));
+                Assert.Null(run.RegistryValue(strAgentKey, "Ws1CertThumbprint"));
             }
         }
 

@@ -72,9 +72,9 @@ namespace svtoken
                 return 1;
             }
 
-            GenerateEntraToken(tokenType, appId).Wait();
+            var bTokenGenerated = GenerateEntraToken(tokenType, appId).Result;
 
-            return 0;
+            return bTokenGenerated ? 0 : 1;
         }
 
         static async Task<bool> GenerateEntraToken(string tokenType, string appId)
@@ -192,7 +192,7 @@ namespace svtoken
 
             var result = await WebAuthenticationCoreManager.GetTokenSilentlyAsync(request);
 
-            var token = result.ResponseData[0].Token;
+            var token = result.ResponseData.Count > 0 ? result.ResponseData[0].Token : string.Empty;
 
             if (token.Length == 0)
             {
@@ -219,7 +219,7 @@ namespace svtoken
 
             var result = await WebAuthenticationCoreManager.GetTokenSilentlyAsync(request);
 
-            var token = result.ResponseData[0].Token;
+            var token = result.ResponseData.Count > 0 ? result.ResponseData[0].Token : string.Empty;
 
             if (token.Length == 0)
             {

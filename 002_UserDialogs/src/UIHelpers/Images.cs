@@ -27,7 +27,10 @@ namespace UIHelpers
 			nStartFrame = startFrame;
 			nCurrentFrame = startFrame;
 			oDecoder = new GifBitmapDecoder(resourceStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-			var delaysInMillisecs = System.Drawing.Image.FromStream(resourceStream).GetPropertyItem(0x5100).Value;
+			resourceStream.Seek(0, SeekOrigin.Begin);  // the decoder has read the stream
+			var oGifImage = System.Drawing.Image.FromStream(resourceStream);
+			var delaysInMillisecs = oGifImage.GetPropertyItem(0x5100).Value;
+			oGifImage.Dispose();
 			anDelaysInMilliseconds = new int[delaysInMillisecs.Length];
 			for (int i = 0; i < delaysInMillisecs.Length; i += 4)
 			{
@@ -74,8 +77,11 @@ namespace UIHelpers
 					  if (imageStringType == ImageStringType.FullPathToAssociatedIcon)
 					  {
 							ms = new MemoryStream();
-							var bitmap = System.Drawing.Icon.ExtractAssociatedIcon(str).ToBitmap();
-							bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+							using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(str))
+							using (var bitmap = icon.ToBitmap())
+							{
+								bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+							}
 							ms.Position = 0;
 					  }
 					  else if (imageStringType == ImageStringType.FullPathToIcon)

@@ -144,7 +144,7 @@ namespace UserDialogs {
 				{
 					Log.WriteLog("Second parameter should have been true or false instead of: " + args[1]);
 					Environment.ExitCode = ErrorHandler.ERROR_INVALID_PARAMETER;
-					Application.Current.Shutdown(ErrorHandler.ERROR_INVALID_PARAMETER);
+					ErrorHandler.ExitWithReturnCode(null, ErrorHandler.ERROR_INVALID_PARAMETER);
 				}
 				bLaunchApp = bFlag;
 
@@ -181,7 +181,7 @@ namespace UserDialogs {
 					Log.WriteLog($"No package information in the json file. [{new PathHashedSecureString(strJsonFilePath)}]");
 					Log.WriteLog($"Json file content. [{jsonContent}]");
 	                Environment.ExitCode = ErrorHandler.ERROR_INVALID_PARAMETER;
-	                Application.Current.Shutdown(ErrorHandler.ERROR_INVALID_PARAMETER);
+	                ErrorHandler.ExitWithReturnCode(null, ErrorHandler.ERROR_INVALID_PARAMETER);
 				}
 			}
 			else {
@@ -213,7 +213,7 @@ namespace UserDialogs {
 				Log.WriteLog($"Package-specific json file was not found (this may be harmless): {strPackageDataFile}");
 				return ("", "");
 			}
-			JsonDocument oDoc = JsonDocument.Parse(File.ReadAllText(strPackageDataFile));
+			using JsonDocument oDoc = JsonDocument.Parse(File.ReadAllText(strPackageDataFile));
 			JsonElement oPackageRoot = oDoc.RootElement;
 			// Only one app bundle per package supported for now.
 			// If AppBundle Root Node exists, use it to get the properties
@@ -307,7 +307,7 @@ namespace UserDialogs {
 					if (!oShortCutElement.TryGetProperty("iconIndex", out iconIndexElement))
 					{
 						Log.WriteLog($"Error: The iconIndex property was not found in the json file: {strPackageDataFile}");
-						return (strPath, "");
+						return (strAppName, "");
 					}
 					Int32 iShortCutIconIndex = Int32.Parse(iconIndexElement.GetString());
 
@@ -331,33 +331,33 @@ namespace UserDialogs {
 						if (!oShortCutElement.TryGetProperty("target_app", out oTargetAppElement))
 						{
 							Log.WriteLog($"Error: The target_app property was not found in the json file: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 						iActualIconIndex = oTargetAppElement.GetInt32();
 						JsonElement nonMsixElement;
 						if (!oDoc.RootElement.TryGetProperty("non_msix", out nonMsixElement))
 						{
 							Log.WriteLog($"Error: The non_msix property was not found in the json file: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 
 						JsonElement targetAppsArray;
 						if (!nonMsixElement.TryGetProperty("target_apps", out targetAppsArray))
 						{
 							Log.WriteLog($"Error: The target_apps property was not found in the json file: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 						if (iActualIconIndex < 0 || iActualIconIndex >= targetAppsArray.GetArrayLength())
 						{
 							Log.WriteLog($"Error: The target_app index is out of bounds: {iActualIconIndex} in the json file: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 
 						JsonElement appIconElement;
 						if (!targetAppsArray[iActualIconIndex].TryGetProperty("app_icon", out appIconElement))
 						{
 							Log.WriteLog($"Error: The app_icon property was not found in the target_app: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 						iShortCutIconIndex = Int32.Parse(appIconElement.GetString());
 					}
@@ -372,13 +372,13 @@ namespace UserDialogs {
 						if (!oIcons.TryGetProperty(strIconIndex, out oIconElement))
 						{
 							Log.WriteLog($"Error: The original icon index was not found in the icons property: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 
 						if (!oIconElement.TryGetProperty("data", out oDataElement))
 						{
 							Log.WriteLog($"Error: The data property was not found in the original icon index: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 					}
 					else {
@@ -386,7 +386,7 @@ namespace UserDialogs {
 						if (!oIcons[iShortCutIconIndex].TryGetProperty("data", out oDataElement))
 						{
 							Log.WriteLog($"Error: The data property was not found in the original icon index: {strPackageDataFile}");
-							return (strPath, "");
+							return (strAppName, "");
 						}
 					}
 					// Return App name and icon path

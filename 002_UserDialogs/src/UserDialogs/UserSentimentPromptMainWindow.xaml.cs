@@ -256,7 +256,10 @@ namespace UserDialogs
         {
             string text = textBoxComments.Text;
             string filteredText = Regex.Replace(text, @"[^\x20\x21\x23-\x2E\x30-\x3A\x3C-\x5B\x5D-\x7E]+", ""); // Allow only ASCII printable characters except " / ; and \
+            int caretIndex = textBoxComments.CaretIndex;
             textBoxComments.Text = filteredText;
+            // Setting Text puts the caret at the start: keep it where it was, less the characters taken out before it
+            textBoxComments.CaretIndex = Math.Max(0, caretIndex - (text.Length - filteredText.Length));
         }
 
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)

@@ -247,6 +247,7 @@ namespace MSIXAppAttach
             else
             {
                 WriteLog("unknown operation");
+                idVal = ERROR_BAD_ARGUMENTS;
             }
 
             if (swLog != null) { swLog.Close(); }

@@ -32,6 +32,10 @@ namespace AppVolumes.Common.Logging
             {
                 string strPath = match.Groups[1].Value;
                 string strHashedPath = new PathHashedSecureString(strPath).ToString();
+                if (strPath.Length == 0)
+                {
+                    continue;
+                }
                 strPiiLogSafe.Replace(strPath, strHashedPath);
             }
 
@@ -46,6 +50,10 @@ namespace AppVolumes.Common.Logging
                 {
                     string strPath = subMatch.Groups[1].Value;
                     string strHashedPath = new PathHashedSecureString(strPath).ToString();
+                    if (strPath.Length == 0)
+                    {
+                        continue;
+                    }
                     strPiiLogSafe.Replace(subMatch.Groups[1].Value, strHashedPath);
                 }
             }
@@ -73,46 +81,38 @@ namespace AppVolumes.Common.Logging
             string PATTERN_DNS = @"\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
             string PATTERN_NONPUBLIC_USERNAME = @"C:\\(?:\\)?Users\\(?:\\)?([^\\]+)";
 
+            // Every match of every category is hashed in turn
+            strHashedValue = strException;
+
             if (Regex.IsMatch(strException, PATTERN_IP))
             {
-                Match match = Regex.Match(strException, PATTERN_IP);
-                if (match.Success)
+                foreach (Match match in Regex.Matches(strException, PATTERN_IP))
                 {
                     string ipAddress = match.Groups[1].Value;
                     string hashedIpAddress = new HashedSecureString(ipAddress).ToString();
-                    strHashedValue = strException.Replace(ipAddress, hashedIpAddress);
+                    strHashedValue = strHashedValue.Replace(ipAddress, hashedIpAddress);
                 }
             }
-            else if (Regex.IsMatch(strException, PATTERN_DNS))
+            if (Regex.IsMatch(strException, PATTERN_DNS))
             {
-                Match match = Regex.Match(strException, PATTERN_DNS);
-                if (match.Success)
+                foreach (Match match in Regex.Matches(strException, PATTERN_DNS))
                 {
                     string dnsName = match.Groups[1].Value;
                     string hashedDnsName = new HashedSecureString(dnsName).ToString();
-                    strHashedValue = strException.Replace(dnsName, hashedDnsName);
+                    strHashedValue = strHashedValue.Replace(dnsName, hashedDnsName);
                 }
             }
-            else if (Regex.IsMatch(strException, PATTERN_NONPUBLIC_USERNAME, RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(strException, PATTERN_NONPUBLIC_USERNAME, RegexOptions.IgnoreCase))
             {
-                Match match = Regex.Match(strException, PATTERN_NONPUBLIC_USERNAME, RegexOptions.IgnoreCase);
-                if (match.Success)
+                foreach (Match match in Regex.Matches(strException, PATTERN_NONPUBLIC_USERNAME, RegexOptions.IgnoreCase))
                 {
                     string userName = match.Groups[1].Value;
                     if (!userName.Equals("public", StringComparison.OrdinalIgnoreCase))
                     {
                         string hashedUserName = new HashedSecureString(userName).ToString();
-                        strHashedValue = strException.Replace(userName, hashedUserName);
-                    }
-                    else
-                    {
-                        strHashedValue = strException;
+                        strHashedValue = strHashedValue.Replace(userName, hashedUserName);
                     }
                 }
-            }
-            else
-            {
-                strHashedValue = strException;
             }
         }
 

@@ -28,6 +28,7 @@ namespace AppVolumes.Common.Logging
             {
                 string strPath = match.Groups[1].Value;
                 string strSecuredPath = new PathHashedSecureString(strPath).ToString();
+                if (strPath.Length == 0) { continue; }
                 strBuilder.Replace(strPath, strSecuredPath);
             }
 
@@ -39,6 +40,7 @@ namespace AppVolumes.Common.Logging
                 foreach (Match pathMatch in pathRegex.Matches(strPathsArray))
                 {
                     string strNewPath = new PathHashedSecureString(pathMatch.Groups[1].Value).ToString();
+                    if (pathMatch.Groups[1].Length == 0) { continue; }
                     strBuilder.Replace(pathMatch.Groups[1].Value, strNewPath);
                 }
             }

@@ -19,54 +19,45 @@ namespace AppVolumes.Common.Logging
             string strIPv6Pattern = @"\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
             string strUserPathPattern = @"C:\\(?:\\)?Users\\(?:\\)?([^\\]+)";
 
+            // Every match of every category is hashed in turn
+            strHashedValue = strException;
+
             if (Regex.IsMatch(strException, strIPv4Pattern))
             {
-                // Use regex to match and extract the IPv4 address
-                Match match = Regex.Match(strException, strIPv4Pattern);
-                if (match.Success)
+                // Use regex to match and extract the IPv4 addresses
+                foreach (Match match in Regex.Matches(strException, strIPv4Pattern))
                 {
                     string strIPv4 = match.Groups[1].Value;
                     string strIPv4Hashed = new HashedSecureString(strIPv4).ToString();
-                    strHashedValue = strException.Replace(strIPv4, strIPv4Hashed);
-
-                    return;
+                    strHashedValue = strHashedValue.Replace(strIPv4, strIPv4Hashed);
                 }
             }
-            else if (Regex.IsMatch(strException, strIPv6Pattern))
+            if (Regex.IsMatch(strException, strIPv6Pattern))
             {
-                // Use regex to match and extract the host name
-                Match match = Regex.Match(strException, strIPv6Pattern);
-                if (match.Success)
+                // Use regex to match and extract the host names
+                foreach (Match match in Regex.Matches(strException, strIPv6Pattern))
                 {
                     string strIPv6 = match.Groups[1].Value;
                     string strIPv6Hashed = new HashedSecureString(strIPv6).ToString();
-                    strHashedValue = strException.Replace(strIPv6, strIPv6Hashed);
-
-                    return;
+                    strHashedValue = strHashedValue.Replace(strIPv6, strIPv6Hashed);
                 }
             }
-            else if (Regex.IsMatch(strException, strUserPathPattern, RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(strException, strUserPathPattern, RegexOptions.IgnoreCase))
             {
-                Match match = Regex.Match(strException, strUserPathPattern, RegexOptions.IgnoreCase);
-
-                if (match.Success)
+                foreach (Match match in Regex.Matches(strException, strUserPathPattern, RegexOptions.IgnoreCase))
                 {
                     string strFirstItemAfterUsers = match.Groups[1].Value;
 
                     if (strFirstItemAfterUsers.Equals("public", StringComparison.OrdinalIgnoreCase))
                     {
-                        strHashedValue = strException;
+                        continue;
                     }
                     else
                     {
                         string strUsernameHashed = new HashedSecureString(strFirstItemAfterUsers).ToString();
-                        strHashedValue = strException.Replace(strFirstItemAfterUsers, strUsernameHashed);
+                        strHashedValue = strHashedValue.Replace(strFirstItemAfterUsers, strUsernameHashed);
                     }
                 }
-            }
-            else
-            {
-                strHashedValue = strException;
             }
         }
 

@@ -30,7 +30,14 @@ namespace AppVolumes.Common.Logging
 
             if (hModule != IntPtr.Zero) { return; }
 
-            var dllPath = Path.Combine(Environment.GetEnvironmentVariable("SVAGENT"), "libs", "XxHash3.dll");
+            var strAgentPath = Environment.GetEnvironmentVariable("SVAGENT");
+            if (string.IsNullOrEmpty(strAgentPath))
+            {
+                Console.WriteLine("DLL not found at " + Path.Combine("libs", "XxHash3.dll"));
+                return;
+            }
+
+            var dllPath = Path.Combine(strAgentPath, "libs", "XxHash3.dll");
 
             // Check if the file exists
             if (!File.Exists(dllPath))
