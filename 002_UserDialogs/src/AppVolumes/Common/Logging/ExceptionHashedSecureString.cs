@@ -31,11 +31,11 @@ namespace AppVolumes.Common.Logging
             foreach (Match match in matchCollPath)
             {
                 string strPath = match.Groups[1].Value;
-                string strHashedPath = new PathHashedSecureString(strPath).ToString();
                 if (strPath.Length == 0)
                 {
                     continue;
                 }
+                string strHashedPath = new PathHashedSecureString(strPath).ToString();
                 strPiiLogSafe.Replace(strPath, strHashedPath);
             }
 
@@ -49,11 +49,11 @@ namespace AppVolumes.Common.Logging
                 foreach (Match subMatch in matchCollIndividualPath)
                 {
                     string strPath = subMatch.Groups[1].Value;
-                    string strHashedPath = new PathHashedSecureString(strPath).ToString();
                     if (strPath.Length == 0)
                     {
                         continue;
                     }
+                    string strHashedPath = new PathHashedSecureString(strPath).ToString();
                     strPiiLogSafe.Replace(subMatch.Groups[1].Value, strHashedPath);
                 }
             }

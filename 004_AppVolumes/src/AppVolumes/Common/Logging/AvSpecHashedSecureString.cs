@@ -27,8 +27,8 @@ namespace AppVolumes.Common.Logging
             foreach (Match match in JsonPathPattern.Matches(strJson))
             {
                 string strPath = match.Groups[1].Value;
-                string strSecuredPath = new PathHashedSecureString(strPath).ToString();
                 if (strPath.Length == 0) { continue; }
+                string strSecuredPath = new PathHashedSecureString(strPath).ToString();
                 strBuilder.Replace(strPath, strSecuredPath);
             }
 
@@ -39,8 +39,8 @@ namespace AppVolumes.Common.Logging
 
                 foreach (Match pathMatch in pathRegex.Matches(strPathsArray))
                 {
-                    string strNewPath = new PathHashedSecureString(pathMatch.Groups[1].Value).ToString();
                     if (pathMatch.Groups[1].Length == 0) { continue; }
+                    string strNewPath = new PathHashedSecureString(pathMatch.Groups[1].Value).ToString();
                     strBuilder.Replace(pathMatch.Groups[1].Value, strNewPath);
                 }
             }
