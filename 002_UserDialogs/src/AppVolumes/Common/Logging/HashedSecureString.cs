@@ -33,13 +33,13 @@ namespace AppVolumes.Common.Logging
                 return;
             }
 
-            string applyPath = Environment.GetEnvironmentVariable("SVAGENT");
-            if (string.IsNullOrEmpty(applyPath))
+            string strAgentPath = Environment.GetEnvironmentVariable("SVAGENT");
+            if (string.IsNullOrEmpty(strAgentPath))
             {
                 Console.WriteLine("DLL not found at " + Path.Combine("libs", "XxHash3.dll"));
                 return;
             }
-            string dllPath = Path.Combine(applyPath, "libs", "XxHash3.dll");
+            string dllPath = Path.Combine(strAgentPath, "libs", "XxHash3.dll");
             // Ensure the DLL exists
             if (!File.Exists(dllPath))
             {

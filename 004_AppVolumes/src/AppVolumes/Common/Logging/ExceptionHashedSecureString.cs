@@ -16,7 +16,7 @@ namespace AppVolumes.Common.Logging
 
             // Regular expression patterns for server addresses, host names and user profile paths
             string strIPv4Pattern = @"\\\\(?:\\\\)?((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)){3})";
-            string strIPv6Pattern = @"\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
+            string strHostNamePattern = @"\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
             string strUserPathPattern = @"C:\\(?:\\)?Users\\(?:\\)?([^\\]+)";
 
             // Every match of every category is hashed in turn
@@ -32,14 +32,14 @@ namespace AppVolumes.Common.Logging
                     strHashedValue = strHashedValue.Replace(strIPv4, strIPv4Hashed);
                 }
             }
-            if (Regex.IsMatch(strException, strIPv6Pattern))
+            if (Regex.IsMatch(strException, strHostNamePattern))
             {
                 // Use regex to match and extract the host names
-                foreach (Match match in Regex.Matches(strException, strIPv6Pattern))
+                foreach (Match match in Regex.Matches(strException, strHostNamePattern))
                 {
-                    string strIPv6 = match.Groups[1].Value;
-                    string strIPv6Hashed = new HashedSecureString(strIPv6).ToString();
-                    strHashedValue = strHashedValue.Replace(strIPv6, strIPv6Hashed);
+                    string strHostName = match.Groups[1].Value;
+                    string strHostNameHashed = new HashedSecureString(strHostName).ToString();
+                    strHashedValue = strHashedValue.Replace(strHostName, strHostNameHashed);
                 }
             }
             if (Regex.IsMatch(strException, strUserPathPattern, RegexOptions.IgnoreCase))

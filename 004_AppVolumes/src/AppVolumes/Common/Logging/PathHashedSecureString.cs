@@ -30,7 +30,7 @@ namespace AppVolumes.Common.Logging
 
             // Regular expression patterns for server addresses, host names and user profile paths
             string strIPv4Pattern = @"^\\\\(?:\\\\)?((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)){3})";
-            string strIPv6Pattern = @"^\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
+            string strHostNamePattern = @"^\\\\(?:\\\\)?(([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9])(\.([a-zA-Z0-9]|[a-zA-Z0-9][a-zA-Z0-9\-]{0,61}[a-zA-Z0-9]))*)(\\.*)?$";
             string strUserPathPattern = @"^C:\\(?:\\)?Users\\(?:\\)?([^\\]+)";
 
             if (Regex.IsMatch(strPath, strIPv4Pattern, RegexOptions.IgnoreCase))
@@ -46,15 +46,15 @@ namespace AppVolumes.Common.Logging
                     return;
                 }
             }
-            else if (Regex.IsMatch(strPath, strIPv6Pattern, RegexOptions.IgnoreCase))
+            else if (Regex.IsMatch(strPath, strHostNamePattern, RegexOptions.IgnoreCase))
             {
                 // Use regex to match and extract the host name
-                Match match = Regex.Match(strPath, strIPv6Pattern, RegexOptions.IgnoreCase);
+                Match match = Regex.Match(strPath, strHostNamePattern, RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
-                    string strIPv6 = match.Groups[1].Value;
-                    string strIPv6Hashed = new HashedSecureString(strIPv6).ToString();
-                    strHashedValue = strPath.Replace(strIPv6, strIPv6Hashed);
+                    string strHostName = match.Groups[1].Value;
+                    string strHostNameHashed = new HashedSecureString(strHostName).ToString();
+                    strHashedValue = strPath.Replace(strHostName, strHostNameHashed);
 
                     return;
                 }
