@@ -62,7 +62,7 @@ namespace svselect
 		static StreamWriter swLog;
 		static Mutex mutexLog;
 		const string strLogFile = "svselect.log";
-		const int TIMEOUT_200_MILLIONSECONDS = 200;
+		const int TIMEOUT_200_MILLISECONDS = 200;
 
         public static int LogInitialize()
 		{
@@ -75,11 +75,11 @@ namespace svselect
 
 			Directory.CreateDirectory(strLogDir);
 
-            string strLogFile = strLogDir + "\\" + "svselect.log";
+            string strLogFilePath = strLogDir + "\\" + strLogFile;
 
             try
 			{
-				fs = new FileStream(strLogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+				fs = new FileStream(strLogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
 				swLog = new StreamWriter(fs);
 				swLog.AutoFlush = true;
 				mutexLog = new Mutex(false, "svselectLog");
@@ -98,7 +98,7 @@ namespace svselect
 			if (mutexLog == null)
 				return;
 
-			if (mutexLog.WaitOne(TIMEOUT_200_MILLIONSECONDS))
+			if (mutexLog.WaitOne(TIMEOUT_200_MILLISECONDS))
 			{
                 // Get session ID
                 int iSessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;

@@ -15,7 +15,7 @@ namespace UIHelpers
 		static StreamWriter swLog = null;
 		static Mutex mutexLog = null;
 		static string strProcess = null;
-		const int TIMEOUT_200_MILLIONSECONDS = 200;
+		const int TIMEOUT_200_MILLISECONDS = 200;
 
 		static ConcurrentQueueWithWait<String> queue = new ConcurrentQueueWithWait<String>();
 
@@ -41,7 +41,7 @@ namespace UIHelpers
 				Task.Run(async () => {
 					while(true) {
 						var strNextMsg = await queue.WaitAndPopAsync();   // returns only when queue not empty.
-						if (mutexLog.WaitOne(TIMEOUT_200_MILLIONSECONDS))
+						if (mutexLog.WaitOne(TIMEOUT_200_MILLISECONDS))
 						{
 							swLog.WriteLine(strNextMsg);
 							mutexLog.ReleaseMutex();
@@ -82,7 +82,7 @@ namespace UIHelpers
 		{
 			if (queue.HasMessage())
 			{
-				System.Threading.Thread.Sleep(TIMEOUT_200_MILLIONSECONDS);
+				System.Threading.Thread.Sleep(TIMEOUT_200_MILLISECONDS);
 			}
 		}
 
