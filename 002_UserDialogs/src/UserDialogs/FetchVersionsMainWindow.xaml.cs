@@ -9,7 +9,7 @@ namespace UserDialogs
         public FetchVersionsMainWindow(string[] args)
         {
             InitializeComponent();
-            WindowPositioner.CenterWindowHorizontally(this, .2);
+            WindowPositioner.CenterWindowHorizontally(this, WindowPositioner.TWENTY_PERCENT);
 
             string strProductName = "Application delivery";
             string strIconString = null;

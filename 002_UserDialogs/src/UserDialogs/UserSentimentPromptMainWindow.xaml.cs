@@ -35,13 +35,13 @@ namespace UserDialogs
             try
             {
                 //Read stdin for the inputs. Default if not found.
-                string messageOut = null;
+                string strMarker = null;
 
                 var strPackageName = StdinHelper.ReadStdinPipeLine("Name", "", true);
                 if (string.IsNullOrWhiteSpace(strPackageName))
                 {
                     Log.WriteLog("Name is mandatory.  Exiting.", ".ctor");
-                    ErrorHandler.ExitWithReturnCode(this, 87);
+                    ErrorHandler.ExitWithReturnCode(this, ErrorHandler.ERROR_INVALID_PARAMETER);
                     return;
                 }
 
@@ -77,14 +77,14 @@ namespace UserDialogs
                 }
 
                 //Marker text, hidden when there is none.
-                var messageOut1 = (TextBlock)FindName("Marker");
-                if (!string.IsNullOrWhiteSpace(messageOut))
+                var marker = (TextBlock)FindName("Marker");
+                if (!string.IsNullOrWhiteSpace(strMarker))
                 {
-                    messageOut1.Text = messageOut;
+                    marker.Text = strMarker;
                 }
                 else
                 {
-                    messageOut1.Visibility = Visibility.Collapsed;
+                    marker.Visibility = Visibility.Collapsed;
                     ((Border)FindName("MarkerBorder")).Visibility = Visibility.Collapsed;
                 }
 
@@ -104,7 +104,7 @@ namespace UserDialogs
             catch (Exception ex)
             {
                 Log.WriteLog("Unexpected exception " + ex.ToString(), ".ctor");
-                ErrorHandler.ExitWithReturnCode(this, 1359);
+                ErrorHandler.ExitWithReturnCode(this, ErrorHandler.ERROR_INTERNAL_ERROR);
             }
         }
 
@@ -145,7 +145,7 @@ namespace UserDialogs
                     break;
                 default:
                     Log.WriteLog("Invalid ThumbState: " + m_thumbState.ToString(), "ChangeThumbState");
-                    ErrorHandler.ExitWithReturnCode(this, 1359);
+                    ErrorHandler.ExitWithReturnCode(this, ErrorHandler.ERROR_INTERNAL_ERROR);
                     return;
             }
 
@@ -165,7 +165,7 @@ namespace UserDialogs
             var textBoxHeightTotal = boxHeight + (lineHeight * 2) + extraBorderHeight;
             var submitButtonHeight = 40;
             var bottomGap = 3.5;
-            var totalAddedHeigh = textBoxHeightTotal + submitButtonHeight + extraBorderHeight * (1 + bottomGap);
+            var totalAddedHeight = textBoxHeightTotal + submitButtonHeight + extraBorderHeight * (1 + bottomGap);
 
             //visual style for settings border radius
             var borderWithRadiusStyle = new Style(typeof(Border));
@@ -173,7 +173,7 @@ namespace UserDialogs
 
             //expand the box
             var dialogCanvas = (Canvas)FindName("DialogCanvas");
-            dialogCanvas.Height = dialogCanvas.Height + totalAddedHeigh;
+            dialogCanvas.Height = dialogCanvas.Height + totalAddedHeight;
 
             var dialogBorder = (Border)FindName("DialogBorder");
             dialogBorder.Height = dialogBorder.Height + textBoxHeightTotal;
@@ -290,7 +290,7 @@ namespace UserDialogs
                     break;
                 default:
                     Log.WriteLog("Invalid ThumbState: " + m_thumbState.ToString(), "SubmitButton_Clicked");
-                    ErrorHandler.ExitWithReturnCode(this, 1359);
+                    ErrorHandler.ExitWithReturnCode(this, ErrorHandler.ERROR_INTERNAL_ERROR);
                     return;
             }
 
@@ -308,7 +308,7 @@ namespace UserDialogs
             Console.WriteLine(output);
 
             m_bSubmitted = true;
-            ErrorHandler.ExitWithReturnCode(this, 0);
+            ErrorHandler.ExitWithReturnCode(this, ErrorHandler.ERROR_SUCCESS);
         }
 
         private void SetThumbsUpImage(bool select)
@@ -331,10 +331,10 @@ namespace UserDialogs
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (Environment.ExitCode == 0 && !m_bSubmitted)
+            if (Environment.ExitCode == ErrorHandler.ERROR_SUCCESS && !m_bSubmitted)
             {
                 Log.WriteLog("The operation was canceled", "Window_Closing");
-                Environment.ExitCode = 1223;
+                Environment.ExitCode = ErrorHandler.ERROR_CANCELLED;
             }
         }
     }
