@@ -29,12 +29,12 @@ namespace UIHelpers
 			oDecoder = new GifBitmapDecoder(resourceStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
 			resourceStream.Seek(0, SeekOrigin.Begin);  // the decoder has read the stream
 			var oGifImage = System.Drawing.Image.FromStream(resourceStream);
-			var delaysInMillisecs = oGifImage.GetPropertyItem(0x5100).Value;
+			var abFrameDelays = oGifImage.GetPropertyItem(0x5100).Value;
 			oGifImage.Dispose();
-			anDelaysInMilliseconds = new int[delaysInMillisecs.Length];
-			for (int i = 0; i < delaysInMillisecs.Length; i += 4)
+			anDelaysInMilliseconds = new int[abFrameDelays.Length];
+			for (int i = 0; i < abFrameDelays.Length; i += 4)
 			{
-				anDelaysInMilliseconds[i / 4] = BitConverter.ToInt32(delaysInMillisecs, i) * 10;	
+				anDelaysInMilliseconds[i / 4] = BitConverter.ToInt32(abFrameDelays, i) * 10;	
 			}
 			oImage.Source = oDecoder.Frames[ nCurrentFrame ];
 			oTimer.Interval = TimeSpan.FromMilliseconds( anDelaysInMilliseconds[nCurrentFrame] );
@@ -109,7 +109,7 @@ namespace UIHelpers
 		public static void AnimateEmbeddedGif(Image image, String file, int nStartFrame) {
 			using (var stream = Application.GetResourceStream(GetImageUri(file)).Stream)
 			{
-				var animation = new ImageAnimator(image, nStartFrame, stream);
+				new ImageAnimator(image, nStartFrame, stream);
 			}
 		}
 

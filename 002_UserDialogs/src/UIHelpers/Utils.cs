@@ -23,16 +23,16 @@ namespace UIHelpers
         public static String FormatByteSize(Int64 i64Bytes)
         {
             String[] asUnits = { "bytes", "KB", "MB", "GB", "TB" };
-            Double i64Size = (Double)i64Bytes;
+            Double dSize = i64Bytes;
             Int32 i32Index = 0;
 
-            while (i64Size >= 1024 && i32Index < asUnits.Length - 1)
+            while (dSize >= 1024 && i32Index < asUnits.Length - 1)
             {
-                i64Size /= 1024;
+                dSize /= 1024;
                 i32Index++;
             }
 
-            return i32Index == 0 ? String.Format("{0:0} {1}", i64Size, asUnits[i32Index]) : String.Format("{0:0.#} {1}", i64Size, asUnits[i32Index]);
+            return i32Index == 0 ? String.Format("{0:0} {1}", dSize, asUnits[i32Index]) : String.Format("{0:0.#} {1}", dSize, asUnits[i32Index]);
         }
     }
         

@@ -12,8 +12,8 @@ namespace UIHelpers
       {
 			window.WindowStartupLocation = WindowStartupLocation.Manual;
             double ScreenWidth = System.Windows.SystemParameters.WorkArea.Width;
-            double WindowWidth = window.Width / 2.0;
-            double X = ScreenWidth / 2.0 - WindowWidth;
+            double HalfWindowWidth = window.Width / 2.0;
+            double X = ScreenWidth / 2.0 - HalfWindowWidth;
             window.Left = X;
             double ScreenHeight = System.Windows.SystemParameters.WorkArea.Height;
             double Y = dPercentFromTopOfScreen * ScreenHeight;

@@ -14,7 +14,7 @@ namespace UserDialogs
 
         private Dictionary<string, INotificationWindow>           m_progressWindows;
         private Dictionary<string, NotificationStrategy>          m_notificationStrategies;
-        private readonly int[]                                    m_bSlotCount = new int[9];
+        private readonly int[]                                    m_anSlotCount = new int[9];
 
         public DownloadUserNotificationManager(ResidentUserProcess messenger)
         {
@@ -35,7 +35,7 @@ namespace UserDialogs
             {
                 return;
             }
-            m_bSlotCount[job.i32PositionSlot - 1]--;
+            m_anSlotCount[job.i32PositionSlot - 1]--;
 
             job.i32PositionSlot = 0;
         }
@@ -217,15 +217,15 @@ namespace UserDialogs
                 if (iSlot <= 0)
                 {
                     int i;
-                    for (i = 1; i < m_bSlotCount.Count(); i++)
+                    for (i = 1; i < m_anSlotCount.Count(); i++)
                     {
-                        if (m_bSlotCount[i - 1] == 0)
+                        if (m_anSlotCount[i - 1] == 0)
                             break;
                     }
                     iSlot = i;
 
                     job.i32PositionSlot = i;
-                    m_bSlotCount[job.i32PositionSlot - 1]++;
+                    m_anSlotCount[job.i32PositionSlot - 1]++;
                 }
 
                 Window topWindow = window.AsWindow;
