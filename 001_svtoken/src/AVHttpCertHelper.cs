@@ -202,7 +202,7 @@ public class AVHttpCertHelper
                 return -1;
             }
 
-            return ((IntPtr)pbi.InheritedFromUniqueProcessId).ToInt32();
+            return pbi.InheritedFromUniqueProcessId.ToInt32();
         }
     }
 
@@ -517,9 +517,7 @@ public class AVHttpCertHelper
 
         if (bContinueToRemove)
         {
-            var val = UnBindCertificateFromPort();
-
-            success = val;
+            success = UnBindCertificateFromPort();
 
             // Remove the thumbprint from the registry if no expired certificate found or matching
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))

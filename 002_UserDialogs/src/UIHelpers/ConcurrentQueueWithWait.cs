@@ -26,8 +26,7 @@ namespace UIHelpers
 
         public Boolean HasMessage()
         {
-            Boolean bHasMsgToFlush = (queue.Count > 0);
-            return bHasMsgToFlush;
+            return queue.Count > 0;
         }
 
     }

@@ -220,7 +220,6 @@ namespace UserDialogs {
 			JsonElement oOnDemandData;
 			JsonElement cShortCuts; // JSON element to get the properties
 			JsonElement oIcons;
-			JsonElement oIcon;
 			JsonElement oIconIndices = default(JsonElement);
 			bool bIconIndexExists = false;
 			JsonElement oAppStack;

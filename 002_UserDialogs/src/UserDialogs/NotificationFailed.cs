@@ -76,8 +76,7 @@ namespace UserDialogs
             {
                 return base.CreateWindow(job);
             }
-            INotificationWindow window = new ErrorMainWindow();
-            return window;
+            return new ErrorMainWindow();
         }
         bool IsDetailedFailure(DownloadJob job)
         {
