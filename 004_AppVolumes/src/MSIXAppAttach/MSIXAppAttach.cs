@@ -72,7 +72,7 @@ namespace MSIXAppAttach
         {
             int idVal = 0;
 
-            Uri packageUri = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + MSIXConstants.WindowsAppsFolder + packageName + MSIXConstants.AppxManiFest);
+            Uri packageUri = new Uri(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + MSIXConstants.WindowsAppsFolder + packageName + MSIXConstants.AppxManifest);
             IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> deploymentOperation =
                 packageManager.RegisterPackageAsync(
                     packageUri,
@@ -260,7 +260,7 @@ namespace MSIXAppAttach
     static class MSIXConstants
     {
         public const string LogFile = "MSIXAppAttach.log";
-        public const string AppxManiFest = "\\Appxmanifest.xml";
+        public const string AppxManifest = "\\Appxmanifest.xml";
         public const string WindowsAppsFolder = "\\WindowsApps\\";
 
         public const string opStage = "stage";
